@@ -943,7 +943,7 @@ namespace AutoSuggestEngine
         {
             // Every query must end with the char 26 marker. Callers append it, and backoff
             // patterns get it appended too.
-            if (!strWild.EndsWith(Convert.ToChar(26).ToString()))
+            if (!strWild.EndsWith(Convert.ToChar(26).ToString(), StringComparison.Ordinal))
             {
                 throw new Exception("Incorrect query format");
             }
@@ -959,7 +959,7 @@ namespace AutoSuggestEngine
             // One space right after the marker is skipped, so both "␚ word␚" and "␚word␚" look up
             // "word". The recursive call further down adds the prefix-table matches for the same
             // text.
-            if (strWild.StartsWith(Convert.ToChar(26).ToString()) && strWild != Convert.ToChar(26).ToString())
+            if (strWild.StartsWith(Convert.ToChar(26).ToString(), StringComparison.Ordinal) && strWild != Convert.ToChar(26).ToString())
             {
                 // searches the infix dict
                 string strWildSearchPattern = strWild[1] == ' ' ? strWild.Substring(2, strWild.Length - 3) : strWild.Substring(1, strWild.Length - 2);
