@@ -106,7 +106,7 @@ namespace AutoSuggestEngine
             {
                 // The data folder is the "WILDdata" subfolder next to the executing assembly. It
                 // is cached after the first call.
-                appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + "WILDdata\\";
+                appFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar + "WILDdata" + Path.DirectorySeparatorChar;
             }
             return appFolder;
         }
@@ -126,7 +126,7 @@ namespace AutoSuggestEngine
 
             if (listWildEngines.Contains(dictionaryId))
             {
-                autoSuggestEngines.Remove(dictionaryId);
+                listWildEngines.Remove(dictionaryId);
             }
         }
 
@@ -145,7 +145,7 @@ namespace AutoSuggestEngine
             if (autoSuggestEngines.TryGetValue(dictionaryId,out engineInstance) && !listWildEngines.Contains(dictionaryId))
             {
                 StringBuilder strBuilder = new StringBuilder().Append(dictionaryPath);
-                strBuilder.Append("\\").Append(strategyInstance.DictionaryFilenames[dictionaryId]);
+                strBuilder.Append(Path.DirectorySeparatorChar).Append(strategyInstance.DictionaryFilenames[dictionaryId]);
                 HashEngine hashEngine = (engineInstance as HashEngine);
                 switch (clearMode)
                 {
@@ -215,6 +215,11 @@ namespace AutoSuggestEngine
                         autoSuggestEngines.Remove(dictionaryId);
                     }
                     autoSuggestEngines.Add(dictionaryId, newInstance);
+                    listWildEngines.Remove(dictionaryId);
+                    if (newInstance is WildEngine)
+                    {
+                        listWildEngines.Add(dictionaryId);
+                    }
                     // The directory of the last loaded file is the one used later for every save
                     // path.
                     dictionaryPath = fileToRead.DirectoryName;
@@ -237,9 +242,9 @@ namespace AutoSuggestEngine
         {
             if (strategyInstance != null)
             {
-                // Visits ids 0 to Count-1, and each id's result replaces that id's previous entry
-                // in the strategy.
-                for (byte i = 0; i < autoSuggestEngines.Count; i++)
+                // Visits ids 0 to 6, the ids LoadDictionary accepts, and each id's result replaces
+                // that id's previous entry in the strategy.
+                for (byte i = 0; i <= 6; i++)
                 {
                     List<string> newEntries = GetMatches(query, i, DictionaryStrategyInterleave.SourceToMaxSize[i], DictionaryStrategyInterleave.sourceToBackoff[i], DictionaryStrategyInterleave.sourceToInfix[i], strategyInstance.PrependDictionaryId, strategyInstance.PrependBackoffIndicator);
                     strategyInstance.AddEntries(newEntries, i);
@@ -586,14 +591,14 @@ namespace AutoSuggestEngine
                 {
                     byte id = strategyInstance.PersistablDictionaryIds[i];
                     StringBuilder strBuilder = new StringBuilder().Append(dictionaryPath);
-                    strBuilder.Append("\\").Append(strategyInstance.DictionaryFilenames[id]);
+                    strBuilder.Append(Path.DirectorySeparatorChar).Append(strategyInstance.DictionaryFilenames[id]);
                     ((HashEngine)autoSuggestEngines[id]).Save(strBuilder.ToString());
 
                 }
             }
             for (byte i = 0; i < listWildEngines.Count; i++)
             {
-                WildEngine wildInstance = ((WildEngine)autoSuggestEngines[i]);
+                WildEngine wildInstance = ((WildEngine)autoSuggestEngines[listWildEngines[i]]);
                 wildInstance.UnInitialize();
             }
         }
