@@ -590,6 +590,12 @@ namespace AutoSuggestEngine
                 for (int i = 0; i < strategyInstance.PersistablDictionaryIds.Count; i++)
                 {
                     byte id = strategyInstance.PersistablDictionaryIds[i];
+                    // A dictionary that was missing or read-only at load time is not loaded and is
+                    // not saved.
+                    if (!autoSuggestEngines.ContainsKey(id))
+                    {
+                        continue;
+                    }
                     StringBuilder strBuilder = new StringBuilder().Append(dictionaryPath);
                     strBuilder.Append(Path.DirectorySeparatorChar).Append(strategyInstance.DictionaryFilenames[id]);
                     ((HashEngine)autoSuggestEngines[id]).Save(strBuilder.ToString());
@@ -1104,8 +1110,8 @@ namespace AutoSuggestEngine
         public Dictionary<byte, string> DictionaryFilenames { get { return dictionaryFilenames; } }
 
         /// <summary>
-        /// Ids 1 and 6 are written back on Close. Both must be loaded .hash dictionaries when Close
-        /// runs.
+        /// Ids 1 and 6 are written back on Close when they are loaded. Both must be .hash
+        /// dictionaries.
         /// </summary>
         public List<byte> PersistablDictionaryIds
         {

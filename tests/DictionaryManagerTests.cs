@@ -145,6 +145,12 @@ namespace AutoSuggestEngine.Tests
             manager.Close();
             Assert.Equal("zebra crossing", ReadBack("d1.hash", "zeb")[0].Text);
             Assert.Equal("zebra crossing", ReadBack("d6.hash", "zeb")[0].Text);
+            // With d1 not loaded (missing or read-only at start), d6 is still saved.
+            manager.UnloadDictionary(1);
+            manager.AddToDictionary("zoo", 6, 3);
+            manager.Close();
+            Assert.Equal("zoo", ReadBack("d6.hash", "zoo")[0].Text);
+            manager.ReloadDictionary(1);
             // Close released the .wild engines: load them again for the other tests.
             manager.ReloadDictionary(4);
             manager.ReloadDictionary(5);
