@@ -714,25 +714,25 @@ namespace AutoSuggestEngine
         /// </summary>
         private void AddToDict(Dictionary<string, List<AutoMatch>> dict, AutoMatch automatch, string str)
         {
-            for (int popoff = 0; popoff <= m_maxKeyLength; popoff++)
+            for (int keyLength = 0; keyLength <= m_maxKeyLength; keyLength++)
             {
-                if (popoff > str.Length)
+                if (keyLength > str.Length)
                 {
                     return;
                 }
 
                 // Check if we are breaking up into pieces, or maintaining the key in the hashtable
-                string keyStr = str.Substring(0, popoff);
+                string keyStr = str.Substring(0, keyLength);
                 if (!(dict.ContainsKey(keyStr)))
                 {
                     dict[keyStr] = new List<AutoMatch>();
                 }
                 // Insert a new string to the dictionary if new
                 // This is the step where overflows can occur so there are seperate checks for limiting the size of the entries
-                // We either have a key of length key.Length == m_maxKeyLength with its m_maxHistory, or a full string (key.Length < m_maxKeyLength) with its m_nMaxExtractions
+                // We either have a key of length key.Length == m_maxKeyLength with its m_maxHistory, or a full string (key.Length < m_maxKeyLength) with its m_maxExtractions
                 // this is already normalized so there are no postfix or prefix white spaces, and internal whitespaces are part of intentionality provided
                 // the search algorithms will look for prefixes/infix strings that start at word boundaries
-                if ((popoff == m_maxKeyLength && dict[keyStr].Count < m_maxHistory) || (popoff < m_maxKeyLength && dict[keyStr].Count < m_maxExtractions))
+                if ((keyLength == m_maxKeyLength && dict[keyStr].Count < m_maxHistory) || (keyLength < m_maxKeyLength && dict[keyStr].Count < m_maxExtractions))
                 {
                     // Lists keep insertion order. Once a key is full, later lines read from the
                     // file are silently dropped for that key.
@@ -822,13 +822,13 @@ namespace AutoSuggestEngine
         /// </summary>
         private void RemoveInDict(Dictionary<string, List<AutoMatch>> dict, AutoMatch automatch, string str)
         {
-            for (int popoff = 0; popoff <= m_maxKeyLength; popoff++)
+            for (int keyLength = 0; keyLength <= m_maxKeyLength; keyLength++)
             {
-                if (popoff > str.Length)
+                if (keyLength > str.Length)
                 {
                     return;
                 }
-                string keyStr = str.Substring(0, popoff);
+                string keyStr = str.Substring(0, keyLength);
                 List<AutoMatch> list = null;
                 if (dict.TryGetValue(keyStr, out list))
                 {
@@ -844,30 +844,30 @@ namespace AutoSuggestEngine
         }
         private void InsertInDict(Dictionary<string, List<AutoMatch>> dict, AutoMatch automatch, string str)
         {
-            for (int popoff = 0; popoff <= m_maxKeyLength; popoff++)
+            for (int keyLength = 0; keyLength <= m_maxKeyLength; keyLength++)
             {
-                if (popoff > str.Length)
+                if (keyLength > str.Length)
                 {
                     return;
                 }
 
                 // Check if we are breaking up into pieces, or maintaining the key in the hashtable
-                string keyStr = str.Substring(0, popoff);
+                string keyStr = str.Substring(0, keyLength);
                 if (!(dict.ContainsKey(keyStr)))
                 {
                     dict[keyStr] = new List<AutoMatch>();
                 }
                 // Insert a new string to the dictionary if new
                 // This is the step where overflows can occur so there are seperate checks for limiting the size of the entries
-                // We either have a key of length key.Length == m_maxKeyLength with its m_maxHistory, or a full string (key.Length < m_maxKeyLength) with its m_nMaxExtractions
+                // We either have a key of length key.Length == m_maxKeyLength with its m_maxHistory, or a full string (key.Length < m_maxKeyLength) with its m_maxExtractions
                 // this is already normalized so there are no postfix or prefix white spaces, and internal whitespaces are part of intentionality provided
                 // the search algorithms will look for prefixes/infix strings that start at word boundaries
                 dict[keyStr].Insert(0, automatch);
-                if (popoff == m_maxKeyLength && dict[keyStr].Count > m_maxHistory)
+                if (keyLength == m_maxKeyLength && dict[keyStr].Count > m_maxHistory)
                 {
                     dict[keyStr].RemoveAt(m_maxHistory);
                 }
-                else if (popoff < m_maxKeyLength && dict[keyStr].Count > m_maxExtractions)
+                else if (keyLength < m_maxKeyLength && dict[keyStr].Count > m_maxExtractions)
                 {
                     dict[keyStr].RemoveAt(m_maxExtractions);
                 }
@@ -895,21 +895,21 @@ namespace AutoSuggestEngine
                         m_dictPrefix = new Dictionary<string, List<AutoMatch>>();
 
                         // Prefix dict
-                        int i = binaryReader.ReadInt32();
-                        for (int j = 0; j < i; j++)
+                        int keyCount = binaryReader.ReadInt32();
+                        for (int j = 0; j < keyCount; j++)
                         {
                             string strKey = binaryReader.ReadString();
-                            int k = binaryReader.ReadInt32();
+                            int matchCount = binaryReader.ReadInt32();
                             // Each stored list must be non-empty. Keys shorter than m_maxKeyLength
                             // are limited to m_maxExtractions entries, and every key to
                             // m_maxHistory.
-                            if (k <= 0 || (strKey.Length < m_maxKeyLength && k > m_maxExtractions) || k > m_maxHistory)
+                            if (matchCount <= 0 || (strKey.Length < m_maxKeyLength && matchCount > m_maxExtractions) || matchCount > m_maxHistory)
                             {
                                 throw new Exception("Corrupt file: " + filename);
                             }
                             List<AutoMatch> listAutoMatch = new List<AutoMatch>();
 
-                            for (int l = 0; l < k; l++)
+                            for (int l = 0; l < matchCount; l++)
                             {
                                 AutoMatch am = new AutoMatch();
                                 am.Score = binaryReader.ReadInt32();
@@ -919,20 +919,20 @@ namespace AutoSuggestEngine
                             m_dictPrefix[strKey] = new List<AutoMatch>(listAutoMatch);
                         }
 
-                        // Postfix dict
+                        // Infix dict
                         m_dictInfix = new Dictionary<string, List<AutoMatch>>();
-                        i = binaryReader.ReadInt32();
-                        for (int j = 0; j < i; j++)
+                        keyCount = binaryReader.ReadInt32();
+                        for (int j = 0; j < keyCount; j++)
                         {
                             string strKey = binaryReader.ReadString();
-                            int k = binaryReader.ReadInt32();
-                            if (k <= 0 || (strKey.Length < m_maxKeyLength && k > m_maxExtractions) || k > m_maxHistory)
+                            int matchCount = binaryReader.ReadInt32();
+                            if (matchCount <= 0 || (strKey.Length < m_maxKeyLength && matchCount > m_maxExtractions) || matchCount > m_maxHistory)
                             {
                                 throw new Exception("Corrupt file: " + filename);
                             }
                             List<AutoMatch> listAutoMatch = new List<AutoMatch>();
 
-                            for (int l = 0; l < k; l++)
+                            for (int l = 0; l < matchCount; l++)
                             {
                                 AutoMatch am = new AutoMatch();
                                 am.Score = binaryReader.ReadInt32();
@@ -1173,7 +1173,7 @@ namespace AutoSuggestEngine
             LoadDictionaryFilenames();
         }
 
-        #region IAutoSuggestDictionaryStrategy Members
+        #region IDictionaryStrategy Members
 
         /// <summary>
         /// Keeps direct results per dictionary priority. Backoff results are pooled across calls
@@ -1260,14 +1260,14 @@ namespace AutoSuggestEngine
                 {
                     int i = 0;
                     bool found = false;
-                    string strEntryListCuttingEdge = null;
+                    string strEntryWithoutIndicator = null;
                     // Compares everything after the indicator character, so an entry with the same
                     // id digit and the same text is not added twice.
-                    string strBackoffEntriesCuttingEdge = backoffEntries[j].Substring(1);
+                    string strBackoffEntryWithoutIndicator = backoffEntries[j].Substring(1);
                     for (; i < entryList.Count; i++)
                     {
-                        strEntryListCuttingEdge = entryList[i].Substring(1);
-                        if (strEntryListCuttingEdge == strBackoffEntriesCuttingEdge)
+                        strEntryWithoutIndicator = entryList[i].Substring(1);
+                        if (strEntryWithoutIndicator == strBackoffEntryWithoutIndicator)
                         {
                             found = true;
                         }
