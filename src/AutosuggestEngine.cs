@@ -146,7 +146,7 @@ namespace AutoSuggestEngine
             {
                 StringBuilder strBuilder = new StringBuilder().Append(dictionaryPath);
                 strBuilder.Append(Path.DirectorySeparatorChar).Append(strategyInstance.DictionaryFilenames[dictionaryId]);
-                HashEngine hashEngine = (engineInstance as HashEngine);
+                HashEngine hashEngine = engineInstance as HashEngine;
                 switch (clearMode)
                 {
                     // SaveAfterClear writes out the emptied tables, whereas SaveBeforeClear keeps
@@ -279,10 +279,10 @@ namespace AutoSuggestEngine
                 return retSuggestions;
             }
             List<AutoMatch> listMatches = new List<AutoMatch>();
-            // White-space runs collapse to a single space. TrimStart with an empty array removes
-            // leading white space, while a trailing space is kept because backoff uses it.
-            query = removeExtraWhiteSpaces(query).TrimStart(new char[] { });
-            uint cMaxMatches = Convert.ToUInt32(numMaxMatches);
+            // White-space runs collapse to a single space. Leading white space is removed, while a
+            // trailing space is kept because backoff uses it.
+            query = removeExtraWhiteSpaces(query).TrimStart();
+            uint cMaxMatches = numMaxMatches;
             string inputText;
             // Without withAnyMatch only the trailing marker is added, so the prefix table is
             // searched. A leading marker routes the query to the infix table.
@@ -307,7 +307,7 @@ namespace AutoSuggestEngine
                 {
                     appendedDetails.Append(dictionaryId);
                 }
-                appendedDetails.Append((listMatches[j].Text).Trim());
+                appendedDetails.Append(listMatches[j].Text.Trim());
                 retSuggestions.Add(appendedDetails.ToString());
                 appendedDetails.Remove(0, appendedDetails.Length);
             }
@@ -463,13 +463,11 @@ namespace AutoSuggestEngine
         /// </summary>
         private string getMatchedWordInBackoff(string substring, string backoffMatch)
         {
-            string tempSuggestions = backoffMatch;
-            string[] suggestions = tempSuggestions.Split(new char[] { ' ' });
+            string[] suggestions = backoffMatch.Split(new char[] { ' ' });
             bool hasSpaceContinued = false;
             if (substring.EndsWith(" "))
             {
-                // TrimEnd with an empty array trims white space.
-                substring = substring.TrimEnd(new char[] { });
+                substring = substring.TrimEnd();
                 hasSpaceContinued = true;
             }
             for (int i = 0; i < suggestions.Length; i++)
@@ -505,8 +503,7 @@ namespace AutoSuggestEngine
         {
             // Replaces only runs of two or more white-space characters. Example: "a  b\tc" becomes
             // "a b\tc", so a single tab is left as it is.
-            string normQuery = System.Text.RegularExpressions.Regex.Replace(query, @"\s{2,}", " ");
-            return normQuery;
+            return System.Text.RegularExpressions.Regex.Replace(query, @"\s{2,}", " ");
         }
 
 
@@ -604,8 +601,7 @@ namespace AutoSuggestEngine
             }
             for (byte i = 0; i < listWildEngines.Count; i++)
             {
-                WildEngine wildInstance = ((WildEngine)autoSuggestEngines[listWildEngines[i]]);
-                wildInstance.UnInitialize();
+                ((WildEngine)autoSuggestEngines[listWildEngines[i]]).UnInitialize();
             }
         }
 
@@ -916,7 +912,7 @@ namespace AutoSuggestEngine
                                 am.Text = binaryReader.ReadString();
                                 listAutoMatch.Add(am);
                             }
-                            m_dictPrefix[strKey] = new List<AutoMatch>(listAutoMatch);
+                            m_dictPrefix[strKey] = listAutoMatch;
                         }
 
                         // Infix dict
@@ -939,7 +935,7 @@ namespace AutoSuggestEngine
                                 am.Text = binaryReader.ReadString();
                                 listAutoMatch.Add(am);
                             }
-                            m_dictInfix[strKey] = new List<AutoMatch>(listAutoMatch);
+                            m_dictInfix[strKey] = listAutoMatch;
                         }
                     }
                 }

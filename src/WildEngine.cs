@@ -51,7 +51,7 @@ namespace AutoSuggestEngine
         public void UnInitialize()
         {
 
-            bool bRtn = DLL_UnInitialize(handleWildEngine);
+            DLL_UnInitialize(handleWildEngine);
 
             // Clearing the handle regardless of the native result keeps later calls from reusing a
             // released engine.
