@@ -1116,8 +1116,8 @@ namespace AutoSuggestEngine
                 if (persistableIds == null)
                 {
                     persistableIds = new List<byte>(2);
-                    persistableIds.Add(1);
-                    persistableIds.Add(6);
+                    persistableIds.Add((byte)SourceName.RecentLocalSearch);
+                    persistableIds.Add((byte)SourceName.RecentWebSearch);
                 }
                 return persistableIds;
             }
@@ -1318,7 +1318,7 @@ namespace AutoSuggestEngine
                     {
                         // Categories are lowercased and added to dictionary 0 with count 0. Each
                         // one moves to the front of its keys.
-                        manager.AddToDictionary(verticals[i].ToLower(), 0, 0);
+                        manager.AddToDictionary(verticals[i].ToLower(), (byte)SourceName.Vertical, 0);
                     }
                 }
             }
@@ -1332,7 +1332,7 @@ namespace AutoSuggestEngine
                 {
                     if (verticals[i] != null)
                     {
-                        manager.AddToDictionary(verticals[i].ToLower(), 0, 0);
+                        manager.AddToDictionary(verticals[i].ToLower(), (byte)SourceName.Vertical, 0);
                     }
                 }
             }
@@ -1345,7 +1345,7 @@ namespace AutoSuggestEngine
                 for (int i = 0; i < History.Count; i++)
                 {
                     // History entries go to dictionary 1, which is persisted on Close.
-                    manager.AddToDictionary(History[i].ToLower(), 1, 0);
+                    manager.AddToDictionary(History[i].ToLower(), (byte)SourceName.RecentLocalSearch, 0);
                 }
             }
         }
@@ -1373,7 +1373,7 @@ namespace AutoSuggestEngine
                     strBuilder.Append(" ").Append(c.LastName);
                     if (!string.IsNullOrEmpty(strBuilder.ToString()))
                     {
-                        manager.AddToDictionary(strBuilder.ToString().ToLower(), 3, 0);
+                        manager.AddToDictionary(strBuilder.ToString().ToLower(), (byte)SourceName.Contacts, 0);
                     }
                 }
             }
