@@ -278,7 +278,7 @@ namespace AutoSuggestEngine
             {
                 return retSuggestions;
             }
-            List<AutoMatch> listMatches = new List<AutoMatch>();
+            List<AutoMatch> listMatches;
             // White-space runs collapse to a single space. Leading white space is removed, while a
             // trailing space is kept because backoff uses it.
             query = removeExtraWhiteSpaces(query).TrimStart();
